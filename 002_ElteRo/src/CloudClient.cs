@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using ElteRo.OAuth;
 
 namespace ElteRo
 {

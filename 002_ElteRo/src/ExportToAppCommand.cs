@@ -137,8 +137,8 @@ namespace ElteRo
                     Logger.Info("Created scene");
                 }
 
-                // The last argument is true only for a new scene, so an update does not mark this
-                // build as the latest version.
+                // includeView is true only for a new scene, so an update does not replace the
+                // scene's view.
                 var context = BuildScene(document, view, levelOfDetail, includeSun, !updateScene, storage);
 
                 // If above export was successful then save export options into scene attributes

@@ -55,9 +55,9 @@ namespace ElteRo
 
             using (var storage = new Storage())
             {
-                // ZIP export always includes the sun and always marks the build as latest, because
-                // no scene on any server is involved.
-                var context = BuildScene(document, view, levelOfDetail, includeSun: true, becomesLatestVersion: true, storage: storage);
+                // ZIP export always includes the sun and the view, because no scene on any server
+                // is involved.
+                var context = BuildScene(document, view, levelOfDetail, includeSun: true, includeView: true, storage: storage);
 
                 Logger.Info("Compressing scene assets into ZIP: " + zipPath);
 

@@ -68,6 +68,8 @@ namespace ElteRo {
 		public static MemoryStream JsonToMemoryStream<JsonType>(JsonType json) where JsonType : class {
 			var stream = new MemoryStream();
 			JsonToStream(stream, json);
+			// Rewound so that readers such as the ZIP entry copy start at the beginning.
+			stream.Position = 0;
 			return stream;
 		}
 

@@ -247,19 +247,19 @@ namespace ElteRo
                     // offset; with neither present the transform is scale 1, offset 0. The angle
                     // is given in degrees and converted to radians, e.g. 90 becomes about 1.5708.
                     var uvTransform = new UvTransform(
-                        scaleX: GetDistancePropertyValue("texture_RealWorldScaleX")
+                        realWorldSizeU: GetDistancePropertyValue("texture_RealWorldScaleX")
                                 ?? GetDoublePropertyValue("unifiedbitmap_UScale")
                                 ?? 1,
-                        scaleY: GetDistancePropertyValue("texture_RealWorldScaleY")
+                        realWorldSizeV: GetDistancePropertyValue("texture_RealWorldScaleY")
                                 ?? GetDoublePropertyValue("unifiedbitmap_VScale")
                                 ?? 1,
-                        offsetX: GetDistancePropertyValue("texture_RealWorldOffsetX")
+                        realWorldOffsetU: GetDistancePropertyValue("texture_RealWorldOffsetX")
                                  ?? GetDoublePropertyValue("unifiedbitmap_UOffset")
                                  ?? 0,
-                        offsetY: GetDistancePropertyValue("texture_RealWorldOffsetY")
+                        realWorldOffsetV: GetDistancePropertyValue("texture_RealWorldOffsetY")
                                  ?? GetDoublePropertyValue("unifiedbitmap_VOffset")
                                  ?? 0,
-                        rotationZ: (GetDoublePropertyValue("texture_WAngle")
+                        angleW: (GetDoublePropertyValue("texture_WAngle")
                                     ?? GetDoublePropertyValue("unifiedbitmap_WAngle")
                                     ?? 0) / 180.0 * Math.PI);
 
