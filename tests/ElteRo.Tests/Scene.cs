@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace ElteRo.Tests
+{
+    /// <summary>
+    /// Builds a scene from a model the way every export does (ExportCommand.BuildScene).
+    /// </summary>
+    sealed class Scene : IDisposable
+    {
+        readonly Storage storage = new Storage();
+        public readonly ExportContext Context;
+        public readonly JsonScene Json;
+        public readonly List<string> Warnings;
+
+        public Scene(string modelJson, int levelOfDetail = 8, bool includeSun = true)
+        {
+            var path = Path.Combine(Host.DataHome, Path.GetRandomFileName() + ".json");
+            File.WriteAllText(path, modelJson);
+            var document = ModelFile.Load(path);
+            Context = new ExportToZipCommand().BuildScene(document, (View3D)document.ActiveView, levelOfDetail, includeSun, true, storage);
+            Warnings = Logger.StopCollectingWarnings();
+            Json = Context.GetJsonScene();
+        }
+
+        public byte[] Buffer(string name) => File.ReadAllBytes(Context.BufferPaths.Single(p => Path.GetFileName(p) == name));
+
+        public int[] Ints(string name)
+        {
+            var bytes = Buffer(name);
+            return Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToInt32(bytes, i * 4)).ToArray();
+        }
+
+        public float[] Floats(string name)
+        {
+            var bytes = Buffer(name);
+            return Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, i * 4)).ToArray();
+        }
+
+        /// <summary>
+        /// Mesh records after the 8-byte header: 11 ints each.
+        /// </summary>
+        public int[][] Meshes => Ints("meshes.buf").Skip(2).Select((v, i) => (v, i)).GroupBy(x => x.i / 11, x => x.v).Select(g => g.ToArray()).ToArray();
+
+        public void Dispose() => storage.Dispose();
+
+        public const string Square = "'points': [[0,0,0],[1,0,0],[1,1,0],[0,1,0]], 'normals': [[0,0,1]], 'distribution': 'OnePerFace', 'facets': [[0,1,2],[0,2,3]]";
+
+        public static string Model(string elements, string extra = "") =>
+            "{'view': {'name': 'v', 'perspective': false}, " + extra + " 'elements': [" + elements + "]}";
+    }
+}
