@@ -25,6 +25,12 @@ namespace RevitHost
             var manifest = Path.GetFullPath(args[0]);
             var addIn = XDocument.Load(manifest).Root.Elements("AddIn").First(e => (string)e.Attribute("Type") == "Application");
             var assemblyPath = Path.Combine(Path.GetDirectoryName(manifest), (string)addIn.Element("Assembly"));
+            // As Revit does, assemblies the add-in needs are also looked up in its folder.
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+            {
+                var candidate = Path.Combine(Path.GetDirectoryName(assemblyPath), new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(candidate) ? Assembly.LoadFrom(candidate) : null;
+            };
             var application = (IExternalApplication)Activator.CreateInstance(
                 Assembly.LoadFrom(assemblyPath).GetType((string)addIn.Element("FullClassName"), true), true);
 
