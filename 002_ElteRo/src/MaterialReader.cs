@@ -875,8 +875,8 @@ namespace ElteRo
                 baseColorChannel = GetColorWithChannelProperty(
                     "solidglass_transmittance", "solidglass_transmittance_custom_color");
 
-                // The reflectance property is treated as a percentage, so 50 becomes opacity 0.5.
-                opacity = GetFloatProperty("solidglass_reflectance") / 100.0f;
+                // The reflectance is used as opacity as it is, as in the Glazing branch.
+                opacity = GetFloatProperty("solidglass_reflectance");
                 GetFloatProperty("solidglass_refr_ior");
                 roughnessChannel =
                     new FloatChannel(GetFloatProperty("solidglass_glossiness"));
@@ -1036,10 +1036,9 @@ namespace ElteRo
             {
                 if (GetBoolProperty("common_Tint_toggle"))
                 {
-                    // Despite its name this list holds the tint as stored, in sRGB, limited to
-                    // three channels. A missing tint property makes this read fail, so a toggle
-                    // without a colour is not handled.
-                    float[] tintColorLinear = GetRgbaPropertySRgb("common_Tint_color")
+                    // The tint as linear values, limited to three channels. A missing tint
+                    // property makes this read fail, so a toggle without a colour is not handled.
+                    float[] tintColorLinear = GetRgbaProperty("common_Tint_color")
                         .Take(3)
                         .ToArray();
                     // An all-black tint replaces the base with plain black instead of baking a

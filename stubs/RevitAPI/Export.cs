@@ -238,8 +238,9 @@ namespace Autodesk.Revit.DB
                         }
                     }
                 }
-                catch (Exception) when (!ShouldStopOnError)
+                catch (Exception e) when (!ShouldStopOnError)
                 {
+                    Console.Error.WriteLine($"Export of element {element.Id} stopped: {e}");
                 }
                 finally
                 {

@@ -71,10 +71,7 @@ namespace Autodesk.Revit.DB
             element.Name = Str(e, "name") ?? "";
             element.TypeId = new ElementId((int)Num(e, "typeId", -1));
             element.GroupId = new ElementId((int)Num(e, "groupId", -1));
-            if (e.ContainsKey("category"))
-            {
-                element.Category = new Category(new ElementId((int)Num(e, "category", -1)));
-            }
+            element.Category = new Category(new ElementId((int)Num(e, "category", -1)));
             element.Geometry = ReadGeometry(e);
             return element;
         }

@@ -28,6 +28,11 @@ namespace ElteRo.Tests
             // LocalApplicationData: log, temporary storage and saved sign-in go here.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             Directory.CreateDirectory(DataHome);
+            // ApplicationData: Revit.ini adds the test textures to the texture search folders.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataHome);
+            var ini = Path.Combine(DataHome, "Autodesk", "Revit", "Autodesk Revit 2021");
+            Directory.CreateDirectory(ini);
+            File.WriteAllText(Path.Combine(ini, "Revit.ini"), "[Directories]\nAdditionalRenderAppearancePaths=" + Data("textures") + "\n");
         }
 
         public static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);

@@ -14,7 +14,6 @@ namespace ElteRo.Tests
         readonly Storage storage = new Storage();
         public readonly ExportContext Context;
         public readonly JsonScene Json;
-        public readonly List<string> Warnings;
 
         public Scene(string modelJson, int levelOfDetail = 8, bool includeSun = true)
         {
@@ -22,7 +21,6 @@ namespace ElteRo.Tests
             File.WriteAllText(path, modelJson);
             var document = ModelFile.Load(path);
             Context = new ExportToZipCommand().BuildScene(document, (View3D)document.ActiveView, levelOfDetail, includeSun, true, storage);
-            Warnings = Logger.StopCollectingWarnings();
             Json = Context.GetJsonScene();
         }
 
@@ -49,7 +47,39 @@ namespace ElteRo.Tests
 
         public const string Square = "'points': [[0,0,0],[1,0,0],[1,1,0],[0,1,0]], 'normals': [[0,0,1]], 'distribution': 'OnePerFace', 'facets': [[0,1,2],[0,2,3]]";
 
-        public static string Model(string elements, string extra = "") =>
-            "{'view': {'name': 'v', 'perspective': false}, " + extra + " 'elements': [" + elements + "]}";
+        public static string Model(string elements, string extra = "", string view = "{'name': 'v', 'perspective': false}") =>
+            "{'view': " + view + ", " + extra + " 'elements': [" + elements + "]}";
+
+        /// <summary>
+        /// A material element with an appearance asset made of the given properties.
+        /// </summary>
+        public static string Material(int id, string name, params string[] properties) =>
+            $"{{'id': {id}, 'class': 'Material', 'name': '{name}', 'appearance': {Asset(name, properties)}}}";
+
+        public static string Asset(string name, params string[] properties) => $"{{'name': '{name}', 'properties': [{string.Join(", ", properties)}]}}";
+
+        public static string P(string name, string type, string value, params string[] connected) =>
+            $"{{'name': '{name}', 'type': '{type}', 'value': {value}, 'connected': [{string.Join(", ", connected)}]}}";
+
+        public static string Bitmap(string file, params string[] properties) =>
+            Asset("UnifiedBitmapSchema", new[] { P("unifiedbitmap_Bitmap", "String", $"'{file}'") }.Concat(properties).ToArray());
+
+        /// <summary>
+        /// An element drawing the square with each of the materials.
+        /// </summary>
+        public static string Drawn(int id, string name, params int[] materials) =>
+            $"{{'id': {id}, 'name': '{name}', 'meshes': [{string.Join(", ", materials.Select(m => "{'material': " + m + ", 'uvs': [[0,0],[4,0],[4,4],[0,4]], " + Square + "}"))}]}}";
+
+        public JsonMaterial MaterialNamed(string name) => Json.materials.Single(m => m.name == name);
+
+        /// <summary>
+        /// The scene's summary window, filled as the exports fill it.
+        /// </summary>
+        public SummaryWindow Summary()
+        {
+            var window = new SummaryWindow();
+            window.FillFromContext(Context);
+            return window;
+        }
     }
 }

@@ -9,12 +9,12 @@ namespace ElteRo.Tests
 {
     public class ZipExportTests
     {
-        static string ExportZip(string model, string levelOfDetail = "5")
+        internal static string ExportZip(Document document)
         {
             var zipPath = Path.Combine(Host.DataHome, Path.GetRandomFileName() + ".zip");
             Host.Answer("Save ZIP", f => { Host.Type(f, zipPath); Host.Click(f, "Save"); });
-            Host.Answer("Level of detail (0-15)", f => { Host.Type(f, levelOfDetail); Host.Click(f, "Ok"); });
-            Assert.Equal(Result.Succeeded, Host.Press("Export to ZIP", ModelFile.Load(Host.Data(model))));
+            Host.Answer("Level of detail (0-15)", f => { Host.Type(f, "8"); Host.Click(f, "Ok"); });
+            Assert.Equal(Result.Succeeded, Host.Press("Export to ZIP", document));
             return zipPath;
         }
 
