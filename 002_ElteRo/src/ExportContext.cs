@@ -319,8 +319,9 @@ namespace ElteRo
                         // Write photometric file
                         Util.SplitFileName(filePath, out string fileBase, out string fileExtension);
                         // The written profile always gets the .ies extension, whatever the source
-                        // file used.
-                        string unique = fileNameUniquifier.GetUniqueSaneFileName(fileBase) + (fileExtension == ".ies" ? fileExtension : ".ies");
+                        // file used. The uniquifier names each path once, so the count of profiles
+                        // so far keeps a profile of the same file name but other content apart.
+                        string unique = fileNameUniquifier.GetUniqueSaneFileName(Path.Combine(photometricFiles.Count.ToString(), fileBase)) + (fileExtension == ".ies" ? fileExtension : ".ies");
                         photometricFile = storage.GetPath(unique);
                         File.WriteAllText(photometricFile, content);
                         photometricFiles[pair1] = photometricFile;
