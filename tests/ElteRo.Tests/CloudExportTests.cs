@@ -26,14 +26,18 @@ namespace ElteRo.Tests
         }
 
         [Fact]
-        public void ARejectedTokenLeadsToASignInThatFailsAtTheBrowserStep()
+        public void ARejectedTokenLeadsToASignInThatFailsAtTheBrowserStepOrIsCancelled()
         {
-            using (var fennorix = new Fennorix())
+            using (new Fennorix())
             {
                 Fennorix.SaveToken("not-a-token");
+                // Mono fails to open the browser, which usually ends the wait before Cancel can be pressed.
+                Host.Answer("Waiting for login", f => Host.Click(f, "Cancel"));
                 Host.Answer("Error", f => Host.Click(f, "Close"));
                 Assert.Equal(Result.Failed, Host.Press("Export to Cloud", Fennorix.Model("x")));
-                Assert.Contains("Error during OAuth2 sign in", Host.Log);
+                var shown = Host.Shown.Last();
+                Assert.True(shown == "Error: Export cancelled" || Host.Log.Contains("Error during OAuth2 sign in"), shown);
+                Assert.Contains("checking if access token is valid", Host.Log);
             }
         }
 
@@ -60,6 +64,15 @@ namespace ElteRo.Tests
                 fennorix.Server.FailUploads = 1;
                 Fennorix.AcceptExportDialog();
                 Assert.Equal(Result.Succeeded, Host.Press("Export to Cloud", Fennorix.Model("retried")));
+                Assert.False(CommandLock.Acquire());
+                // Closing the window while the retry waits asks first; No keeps it open.
+                SummaryWindow window = null;
+                Host.PumpUntil(() => (window = System.Windows.Forms.Application.OpenForms.OfType<SummaryWindow>().FirstOrDefault()) != null
+                    && Host.TextOf(window).Contains("Uploading files (5/6 finished)"));
+                Host.Answer("Transfer in progress", f => Host.Click(f, "No"));
+                window.Close();
+                Assert.True(window.Visible);
+                Assert.Contains("Are you sure you want to close this window", Host.Shown.Last());
                 Assert.Contains("All files uploaded", Fennorix.Summary());
                 // Five buffers and scene.json, one of them twice.
                 Assert.Equal(7, fennorix.Server.UploadAttempts);

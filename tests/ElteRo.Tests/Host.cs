@@ -19,7 +19,7 @@ namespace ElteRo.Tests
     {
         public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "elte-ro-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly List<string> Shown = new List<string>();
-        static readonly Queue<(string title, Action<Form> answer)> answers = new Queue<(string, Action<Form>)>();
+        static readonly List<(string title, Action<Form> answer)> answers = new List<(string, Action<Form>)>();
         static readonly HashSet<Form> answered = new HashSet<Form>();
         static Timer timer;
 
@@ -49,15 +49,19 @@ namespace ElteRo.Tests
             var button = ribbon.Panels.SelectMany(p => p.Buttons).Single(b => b.Text == buttonText);
             var command = (IExternalCommand)Activator.CreateInstance(Assembly.LoadFrom(button.AssemblyName).GetType(button.ClassName), true);
             var message = "";
-            return command.Execute(new ExternalCommandData(new UIApplication(new UIDocument(document))), ref message, new ElementSet());
+            var result = command.Execute(new ExternalCommandData(new UIApplication(new UIDocument(document))), ref message, new ElementSet());
+            // Answers for windows the command did not show are dropped.
+            answers.Clear();
+            return result;
         }
 
         /// <summary>
         /// The next window titled so is answered by the action, from a timer on this thread.
+        /// Answers for one title are used in the order given.
         /// </summary>
         public static void Answer(string title, Action<Form> answer)
         {
-            answers.Enqueue((title, answer));
+            answers.Add((title, answer));
             if (timer == null)
             {
                 timer = new Timer { Interval = 50 };
@@ -70,11 +74,14 @@ namespace ElteRo.Tests
         {
             foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
             {
-                if (!answered.Contains(form) && form.Visible && answers.Count > 0 && answers.Peek().title == form.Text)
+                var index = answers.FindIndex(a => a.title == form.Text);
+                if (!answered.Contains(form) && form.Visible && index >= 0)
                 {
                     answered.Add(form);
                     Shown.Add(form.Text + ": " + TextOf(form));
-                    answers.Dequeue().answer(form);
+                    var answer = answers[index].answer;
+                    answers.RemoveAt(index);
+                    answer(form);
                 }
             }
         }
