@@ -26,17 +26,11 @@ namespace ElteRo.Tests
 
         public byte[] Buffer(string name) => File.ReadAllBytes(Context.BufferPaths.Single(p => Path.GetFileName(p) == name));
 
-        public int[] Ints(string name)
-        {
-            var bytes = Buffer(name);
-            return Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToInt32(bytes, i * 4)).ToArray();
-        }
+        public int[] Ints(string name) => Ints(Buffer(name));
+        public float[] Floats(string name) => Floats(Buffer(name));
 
-        public float[] Floats(string name)
-        {
-            var bytes = Buffer(name);
-            return Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, i * 4)).ToArray();
-        }
+        public static int[] Ints(byte[] bytes) => Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToInt32(bytes, i * 4)).ToArray();
+        public static float[] Floats(byte[] bytes) => Enumerable.Range(0, bytes.Length / 4).Select(i => BitConverter.ToSingle(bytes, i * 4)).ToArray();
 
         /// <summary>
         /// Mesh records after the 8-byte header: 11 ints each.

@@ -40,12 +40,12 @@ namespace ElteRo.Tests
                 Assert.True(node.mesh);
                 Assert.Equal("{3D}", scene.views.Single().name);
 
-                var meshes = Ints(zip, "raw/meshes.buf");
+                var meshes = Scene.Ints(Bytes(zip, "raw/meshes.buf"));
                 // Header, then node id, material, format, face offset and count, vertex offset and count.
                 Assert.Equal(new[] { 0, 11, node.id, 0, 0, 0, 2, 0, 6 }, meshes.Take(9));
                 Assert.Equal(6 * 3 * 4, zip.GetEntry("raw/vertices.buf").Length);
                 Assert.Equal(2 * 3 * 4, zip.GetEntry("raw/faces.buf").Length);
-                var vertices = Floats(zip, "raw/vertices.buf");
+                var vertices = Scene.Floats(Bytes(zip, "raw/vertices.buf"));
                 Assert.Equal(0.3048f, vertices.Max(), 4);
             }
             Assert.Contains("Export type: to ZIP", Host.Log);
@@ -77,18 +77,6 @@ namespace ElteRo.Tests
             {
                 CommandLock.Release();
             }
-        }
-
-        internal static int[] Ints(ZipArchive zip, string entry)
-        {
-            var bytes = Bytes(zip, entry);
-            return Enumerable.Range(0, bytes.Length / 4).Select(i => System.BitConverter.ToInt32(bytes, i * 4)).ToArray();
-        }
-
-        internal static float[] Floats(ZipArchive zip, string entry)
-        {
-            var bytes = Bytes(zip, entry);
-            return Enumerable.Range(0, bytes.Length / 4).Select(i => System.BitConverter.ToSingle(bytes, i * 4)).ToArray();
         }
 
         static byte[] Bytes(ZipArchive zip, string entry)
