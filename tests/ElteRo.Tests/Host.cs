@@ -21,6 +21,9 @@ namespace ElteRo.Tests
         public static readonly List<string> Shown = new List<string>();
         static readonly List<(string title, Action<Form> answer)> answers = new List<(string, Action<Form>)>();
         static readonly HashSet<Form> answered = new HashSet<Form>();
+        static readonly Dictionary<Form, DateTime> firstSeen = new Dictionary<Form, DateTime>();
+        // A WinForms timer ticks on the thread that made it, the one running the test.
+        [ThreadStatic]
         static Timer timer;
 
         static Host()
@@ -74,6 +77,17 @@ namespace ElteRo.Tests
         {
             foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
             {
+                // A window nobody answers is closed after a while, so a test fails instead of hanging.
+                if (!firstSeen.ContainsKey(form))
+                {
+                    firstSeen[form] = DateTime.Now;
+                }
+                if (form.Modal && !answered.Contains(form) && DateTime.Now - firstSeen[form] > TimeSpan.FromSeconds(30))
+                {
+                    answered.Add(form);
+                    Shown.Add("Unanswered " + form.Text + ": " + TextOf(form));
+                    form.Close();
+                }
                 var index = answers.FindIndex(a => a.title == form.Text);
                 if (!answered.Contains(form) && form.Visible && index >= 0)
                 {
