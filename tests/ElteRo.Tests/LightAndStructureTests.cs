@@ -209,16 +209,10 @@ namespace ElteRo.Tests
                 Assert.Equal(4, decal[6]);
                 // The quad spans the decal's corners, uv 1 to 3 of the 1-foot square's 0 to 4, lifted 0.01 along the normal.
                 var vertices = scene.Floats("vertices.buf").Skip(decal[5] / 4).Take(12).ToArray();
-                Assert.Equal(new[] { 0.25f, 0.75f, 0.01f / 0.3048f, 0.25f, 0.25f, 0.01f / 0.3048f, 0.75f, 0.25f, 0.01f / 0.3048f, 0.75f, 0.75f, 0.01f / 0.3048f }.Select(v => v * 0.3048f).ToArray(), vertices, new Close());
+                Near(new[] { 0.25f, 0.75f, 0.01f / 0.3048f, 0.25f, 0.25f, 0.01f / 0.3048f, 0.75f, 0.25f, 0.01f / 0.3048f, 0.75f, 0.75f, 0.01f / 0.3048f }.Select(v => v * 0.3048f).ToArray(), vertices);
                 var uvs = scene.Floats("uvs0.buf").Skip(decal[8] / 4).Take(8);
                 Assert.Equal(new[] { 0f, 1f, 0f, 0f, 1f, 0f, 1f, 1f }, uvs);
             }
-        }
-
-        class Close : System.Collections.Generic.IEqualityComparer<float>
-        {
-            public bool Equals(float a, float b) => Math.Abs(a - b) < 1e-4;
-            public int GetHashCode(float f) => 0;
         }
     }
 }

@@ -12,15 +12,6 @@ namespace ElteRo.Tests
     {
         static float Linear(float sRgb) => Util.ConvertSRgbToLinear(sRgb);
 
-        static void Near(float[] expected, float[] actual)
-        {
-            Assert.Equal(expected.Length, actual.Length);
-            for (var i = 0; i < expected.Length; i++)
-            {
-                Assert.Equal(expected[i], actual[i], 4);
-            }
-        }
-
         [Fact]
         public void SchemaComesFromBaseSchemaThenUIDefinitionThenAssetName()
         {
@@ -174,13 +165,7 @@ namespace ElteRo.Tests
                 Drawn(10, "e", 1)));
             using (var scene = new Scene(model))
             {
-                var uvs = scene.Floats("uvs0.buf");
-                var expected = new[] { 0f, -0.5f, 0f, 1.5f, -2f, 1.5f, -2f, -0.5f };
-                Assert.Equal(expected.Length, uvs.Length);
-                for (var i = 0; i < uvs.Length; i++)
-                {
-                    Assert.Equal(expected[i], uvs[i], 4);
-                }
+                Near(new[] { 0f, -0.5f, 0f, 1.5f, -2f, 1.5f, -2f, -0.5f }, scene.Floats("uvs0.buf"));
             }
         }
 

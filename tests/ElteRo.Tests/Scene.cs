@@ -64,6 +64,18 @@ namespace ElteRo.Tests
         public static string Drawn(int id, string name, params int[] materials) =>
             $"{{'id': {id}, 'name': '{name}', 'meshes': [{string.Join(", ", materials.Select(m => "{'material': " + m + ", 'uvs': [[0,0],[4,0],[4,4],[0,4]], " + Square + "}"))}]}}";
 
+        /// <summary>
+        /// The arrays agree to four decimals.
+        /// </summary>
+        public static void Near(float[] expected, float[] actual)
+        {
+            Xunit.Assert.Equal(expected.Length, actual.Length);
+            for (var i = 0; i < expected.Length; i++)
+            {
+                Xunit.Assert.Equal(expected[i], actual[i], 4);
+            }
+        }
+
         public JsonMaterial MaterialNamed(string name) => Json.materials.Single(m => m.name == name);
 
         /// <summary>
