@@ -197,20 +197,23 @@ namespace ElteRo
 		/// </summary>
 		public static bool Execute(ref bool updateScene, ref string sceneName, ref int levelOfDetail, ref bool includeSun)
 		{
-			ExportToAppDialog dialog = new ExportToAppDialog();
-			dialog.exportTypeInput.SelectedIndex = updateScene ? 1 : 0;
-			// Setting the text raises TextChanged, so an empty default name shows the error and
-			// disables OK straight away.
-			dialog.sceneNameInput.Text = sceneName;
-			dialog.lodInput.Value = levelOfDetail;
-			dialog.includeSunInput.Checked = includeSun;
-			if (dialog.ShowDialog() == DialogResult.OK)
+			using (ExportToAppDialog dialog = new ExportToAppDialog())
 			{
-				updateScene = dialog.exportTypeInput.SelectedIndex == 1;
-				sceneName = dialog.sceneNameInput.Text;
-				levelOfDetail = dialog.lodInput.Value;
-				includeSun = dialog.includeSunInput.Checked;
-				return true;
+				dialog.exportTypeInput.SelectedIndex = updateScene ? 1 : 0;
+				// Setting a changed text raises TextChanged; an empty name does not, so the
+				// handler is called as well and an empty default name disables OK straight away.
+				dialog.sceneNameInput.Text = sceneName;
+				dialog.SceneNameInput_TextChanged(dialog.sceneNameInput, EventArgs.Empty);
+				dialog.lodInput.Value = levelOfDetail;
+				dialog.includeSunInput.Checked = includeSun;
+				if (dialog.ShowDialog() == DialogResult.OK)
+				{
+					updateScene = dialog.exportTypeInput.SelectedIndex == 1;
+					sceneName = dialog.sceneNameInput.Text;
+					levelOfDetail = dialog.lodInput.Value;
+					includeSun = dialog.includeSunInput.Checked;
+					return true;
+				}
 			}
 			return false;
 		}

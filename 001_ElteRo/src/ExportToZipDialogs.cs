@@ -58,9 +58,12 @@ namespace ElteRo
 			inputBox.AcceptButton = okButton;
 
 			// Any text that is not an integer counts as a cancel and gives value 0.
-			if (inputBox.ShowDialog() == DialogResult.OK && Int32.TryParse(textBox.Text, out value))
+			using (inputBox)
 			{
-				return true;
+				if (inputBox.ShowDialog() == DialogResult.OK && Int32.TryParse(textBox.Text, out value))
+				{
+					return true;
+				}
 			}
 			value = 0;
 			return false;

@@ -161,10 +161,12 @@ namespace ElteRo
 
 		public static byte[] RandomBytes(int bytes)
 		{
-			RandomNumberGenerator Random = RandomNumberGenerator.Create();
-			byte[] result = new byte[bytes];
-			Random.GetBytes(result);
-			return result;
+			using (RandomNumberGenerator Random = RandomNumberGenerator.Create())
+			{
+				byte[] result = new byte[bytes];
+				Random.GetBytes(result);
+				return result;
+			}
 		}
 
 		public static string Base64UrlEncode(byte[] bytes)

@@ -96,7 +96,7 @@ namespace ElteRo
 								// 409 (Conflict) are retried.
 								int statusCode = (int)res.StatusCode;
 								// Other 4xx codes stop retrying; EnsureSuccessStatusCode then
-								// throws into the catch below, which logs and waits.
+								// throws into the catch below, which logs and rethrows.
 								if (!(statusCode == 408 || statusCode == 409 || statusCode >= 500))
 								{
 									retry = false;
@@ -107,13 +107,16 @@ namespace ElteRo
 					}
 					catch (HttpRequestException ex)
 					{
-						// Backoff doubles from initialDelay: attempt 1 waits 10 s, 2 waits 20 s, 3
-						// waits 40 s.
+						// Backoff doubles from initialDelay: attempt 1 waits 10 s, 2 waits 20 s.
 						TimeSpan delay = TimeSpan.FromTicks((long)(Math.Pow(2.0, attempt) * initialDelay.Ticks));
 						string reason = retry ? $"will retry after {delay}" : "giving up";
 						Logger.Exception($"Uploading {srcFilePath} failed (attempt {attempt}/{UploadRetries}, {reason}.", ex);
-						// The delay also runs after the last failure, and the failure is not
-						// rethrown, so the task still completes normally.
+						// The last failure is rethrown, so the upload task fails and the import is
+						// not committed.
+						if (!retry)
+						{
+							throw;
+						}
 						await Task.Delay(delay);
 					}
 				}

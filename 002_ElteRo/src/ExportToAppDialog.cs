@@ -164,7 +164,7 @@ namespace ElteRo
         }
 
         /// <summary>
-        /// Also fires when Execute sets the initial text. A stored or default name is therefore
+        /// Execute also calls it for the initial text. A stored or default name is therefore
         /// checked before the dialog opens, and an empty one starts with OK disabled.
         /// </summary>
         private void SceneNameInput_TextChanged(object sender, EventArgs e)
@@ -218,24 +218,27 @@ namespace ElteRo
         public static bool Execute(ref bool updateScene, ref string sceneName, ref int levelOfDetail, ref bool includeSun)
         {
             // The object initializer sets these after the constructor. This fires TextChanged and
-            // ValueChanged with the caller's values.
-            var dialog = new ExportToAppDialog
+            // ValueChanged with the caller's values; an empty name raises no TextChanged, so the
+            // name is checked once more here.
+            using (var dialog = new ExportToAppDialog
             {
                 exportTypeInput = { SelectedIndex = updateScene ? 1 : 0 },
                 sceneNameInput = { Text = sceneName },
                 lodInput = { Value = levelOfDetail },
                 includeSunInput = { Checked = includeSun }
-            };
-
-            if (dialog.ShowDialog() == DialogResult.OK)
+            })
             {
-                // Index 1 is "Update an existing scene"; keep it in step with the item order in
-                // the constructor.
-                updateScene = dialog.exportTypeInput.SelectedIndex == 1;
-                sceneName = dialog.sceneNameInput.Text;
-                levelOfDetail = dialog.lodInput.Value;
-                includeSun = dialog.includeSunInput.Checked;
-                return true;
+                dialog.SceneNameInput_TextChanged(dialog.sceneNameInput, EventArgs.Empty);
+                if (dialog.ShowDialog() == DialogResult.OK)
+                {
+                    // Index 1 is "Update an existing scene"; keep it in step with the item order in
+                    // the constructor.
+                    updateScene = dialog.exportTypeInput.SelectedIndex == 1;
+                    sceneName = dialog.sceneNameInput.Text;
+                    levelOfDetail = dialog.lodInput.Value;
+                    includeSun = dialog.includeSunInput.Checked;
+                    return true;
+                }
             }
 
             return false;

@@ -69,9 +69,12 @@ namespace ElteRo
 
             // Closing the form, or text that does not parse, both count as cancel and give value
             // 0.
-            if (form.ShowDialog() == DialogResult.OK && int.TryParse(input.Text, out value))
+            using (form)
             {
-                return true;
+                if (form.ShowDialog() == DialogResult.OK && int.TryParse(input.Text, out value))
+                {
+                    return true;
+                }
             }
 
             value = 0;

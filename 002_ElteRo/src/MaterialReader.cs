@@ -1561,6 +1561,7 @@ namespace ElteRo
 
                     string tempPath = storage.GetTempTexturePath();
                     bitmap.Save(tempPath);
+                    bitmap.Dispose();
 
                     // The new file name keeps the input texture's base name and extension with the
                     // suffix in between, e.g. "wood.jpg" with suffix "invert" gives

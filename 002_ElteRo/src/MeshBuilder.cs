@@ -47,7 +47,7 @@ namespace ElteRo
     /// </summary>
     private void AddNormal(XYZ normal)
     {
-      double aX = (Math.Acos(normal.Z) / Math.PI - 0.5) * 2;
+      double aX = (0.5 - Math.Acos(normal.Z) / Math.PI) * 2;
       double aY = Math.Atan2(normal.Y, normal.X) / Math.PI;
 
       normalsBytes.Write(ToSnorm8(aX));

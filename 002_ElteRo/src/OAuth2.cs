@@ -100,9 +100,7 @@ namespace ElteRo
         }
         if (code != null && accessToken == null)
         {
-          // Wait takes milliseconds here, so the call returns after 60 ms even if the token
-          // request is still running.
-          Task.Run(async () => await GetTokenFromCode()).Wait(60);
+          Task.Run(async () => await GetTokenFromCode()).Wait();
         }
       }
     }
@@ -181,6 +179,7 @@ namespace ElteRo
         catch
         {
           // port is in use, try another one
+          listener.Close();
           port++;
         }
       }
@@ -272,7 +271,9 @@ namespace ElteRo
 
     public bool SignIn()
     {
-      if (CurrentTokenValid())
+      // A token within 30 minutes of expiry is renewed by signing in again, as in
+      // EnsureValidToken.
+      if (expires >= DateTime.Now.AddMinutes(30) && CurrentTokenValid())
       {
         return true;
       }
@@ -290,7 +291,8 @@ namespace ElteRo
         window.DialogResult = DialogResult.OK;
         window.Close();
       };
-      authenticateTask.ContinueWith(x => window.Invoke(taskFinished));
+      // Invoke needs the window's handle, so the continuation is attached once the window loads.
+      window.Load += (sender, e) => authenticateTask.ContinueWith(x => window.Invoke(taskFinished));
 
       var result = window.ShowDialog();
       // Cancelling the dialog signals the token so Authorize stops before opening the browser or

@@ -130,10 +130,12 @@ namespace ElteRo
         // Returns the given amount of cryptographically random bytes
         public static byte[] RandomBytes(int bytes)
         {
-            var rand = RandomNumberGenerator.Create();
-            var b = new byte[bytes];
-            rand.GetBytes(b);
-            return b;
+            using (var rand = RandomNumberGenerator.Create())
+            {
+                var b = new byte[bytes];
+                rand.GetBytes(b);
+                return b;
+            }
         }
 
         public static string Base64UrlEncode(byte[] bytes)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Autodesk.Revit.UI;
 using Xunit;
 
@@ -29,6 +30,24 @@ namespace ElteRo.Tests
                 Assert.Contains("Scene import finished", Fennorix.Summary());
                 Assert.True(File.Exists(fennorix.Scene("two_rooms", "scene.json")));
                 Assert.Contains("Export will update scene", Host.Log);
+            }
+        }
+
+        [Fact]
+        public void AnEmptySuggestedSceneNameCannotBeConfirmed()
+        {
+            using (new Fennorix())
+            {
+                // A model file named ".json" gets the empty name of a document never saved.
+                var okEnabled = true;
+                Host.Answer("Export to Fennorix", f =>
+                {
+                    okEnabled = f.Controls.OfType<Button>().Single(b => b.Text == "OK").Enabled;
+                    Host.Click(f, "Cancel");
+                });
+                Assert.Equal(Result.Cancelled, Host.Press("Export to App", Fennorix.Model("")));
+                Assert.False(okEnabled);
+                Assert.EndsWith("Empty scene name", Host.Shown.Last());
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.UI;
@@ -42,6 +43,19 @@ namespace ElteRo.Tests
         }
 
         [Fact]
+        public void ATokenNearItsExpiryIsRenewedBySigningIn()
+        {
+            using (new Fennorix())
+            {
+                Fennorix.SaveToken(DateTime.Now.AddMinutes(10));
+                Host.Answer("Waiting for login", f => Host.Click(f, "Cancel"));
+                Host.Answer("Error", f => Host.Click(f, "Close"));
+                Assert.Equal(Result.Failed, Host.Press("Export to Cloud", Fennorix.Model("x")));
+                Assert.Contains("Attempting OAuth2 sign in", Host.Log);
+            }
+        }
+
+        [Fact]
         public void AFailingApiCheckAsksForAnUpgrade()
         {
             using (var fennorix = new Fennorix())
@@ -81,7 +95,7 @@ namespace ElteRo.Tests
         }
 
         [Fact]
-        public void ACommitWithAMissingUploadIsRefused()
+        public void ARefusedUploadFailsTheExportBeforeTheCommit()
         {
             using (var fennorix = new Fennorix())
             {
@@ -89,7 +103,9 @@ namespace ElteRo.Tests
                 fennorix.Server.RejectUploads = true;
                 Fennorix.AcceptExportDialog();
                 Assert.Equal(Result.Succeeded, Host.Press("Export to Cloud", Fennorix.Model("refused")));
-                Assert.Contains("Export failed: Asset not uploaded", Fennorix.Summary());
+                var summary = Fennorix.Summary();
+                Assert.Contains("Export failed", summary);
+                Assert.Contains("403", summary);
                 Assert.False(File.Exists(fennorix.Scene("refused", "scene.json")));
             }
         }

@@ -44,7 +44,7 @@ namespace ElteRo.Tests
             var model = Scene.Model("{'id': 1, 'name': 'a', 'meshes': [{'points': [[0,0,0],[1,0,0],[0,1,0]], 'normals': [[0,0,1],[1,0,0],[0,1,0]], 'distribution': 'AtEachPoint', 'facets': [[0,1,2]]}]}");
             using (var scene = new Scene(model))
             {
-                Assert.Equal(new sbyte[] { -127, 0, 0, 0, 0, 64 }, scene.Buffer("normals.buf").Select(b => (sbyte)b));
+                Assert.Equal(new sbyte[] { 127, 0, 0, 0, 0, 64 }, scene.Buffer("normals.buf").Select(b => (sbyte)b));
             }
         }
 
