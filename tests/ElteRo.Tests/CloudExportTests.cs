@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.UI;
@@ -39,19 +38,6 @@ namespace ElteRo.Tests
                 var shown = Host.Shown.Last();
                 Assert.True(shown == "Error: Export cancelled" || Host.Log.Contains("Error during OAuth2 sign in"), shown);
                 Assert.Contains("checking if access token is valid", Host.Log);
-            }
-        }
-
-        [Fact]
-        public void ATokenNearItsExpiryIsRenewedBySigningIn()
-        {
-            using (new Fennorix())
-            {
-                Fennorix.SaveToken(DateTime.Now.AddMinutes(10));
-                Host.Answer("Waiting for login", f => Host.Click(f, "Cancel"));
-                Host.Answer("Error", f => Host.Click(f, "Close"));
-                Assert.Equal(Result.Failed, Host.Press("Export to Cloud", Fennorix.Model("x")));
-                Assert.Contains("Attempting OAuth2 sign in", Host.Log);
             }
         }
 

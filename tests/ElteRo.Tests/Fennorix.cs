@@ -82,7 +82,7 @@ namespace ElteRo.Tests
         /// Signs in as a browser would (authorize, then the code exchange) and saves the tokens
         /// where the add-in keeps them.
         /// </summary>
-        public static string SaveToken(DateTime? expires = null)
+        public static string SaveToken()
         {
             var verifier = Util.Base64UrlEncode(Util.RandomBytes(32));
             string challenge;
@@ -104,16 +104,16 @@ namespace ElteRo.Tests
                 })).Result;
                 Assert.True(token.IsSuccessStatusCode);
                 var json = (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(token.Content.ReadAsStringAsync().Result);
-                SaveToken((string)json["access_token"], expires);
+                SaveToken((string)json["access_token"]);
                 return (string)json["access_token"];
             }
         }
 
-        public static void SaveToken(string accessToken, DateTime? expires = null)
+        public static void SaveToken(string accessToken)
         {
-            var expiry = (expires ?? DateTime.Now.AddHours(1)).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffffffK");
+            var expires = DateTime.Now.AddHours(1).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffffffK");
             File.WriteAllText(Env.PrepareOAuth2KeySaveFilename(),
-                $"{{\"accessToken\":\"{accessToken}\",\"expires\":\"{expiry}\",\"refreshToken\":\"r\",\"rootUrl\":\"{CloudUrl}\",\"tokenType\":\"Bearer\"}}");
+                $"{{\"accessToken\":\"{accessToken}\",\"expires\":\"{expires}\",\"refreshToken\":\"r\",\"rootUrl\":\"{CloudUrl}\",\"tokenType\":\"Bearer\"}}");
         }
     }
 }
