@@ -75,7 +75,7 @@ namespace ElteRo
 		private void FillStatistics(ExportContext context, TreeNodeCollection nodes)
 		{
 			var materials = context.jsonMaterials;
-			var lights = context.lightNameToJson;
+			var lights = context.lightTypeIdToJson;
 			var textures = context.GetTextures();
 			nodes.Add($"Triangles ({context.buffers.TriangleCount})");
 			nodes.Add($"Materials ({materials.Count})");

@@ -26,10 +26,10 @@ namespace ElteRo
 		public static Euler FromDirectionVector(XYZ direction)
 		{
 			// Yaw is measured from +Y, growing toward -X; e.g. a direction of (0,1,0) gives 0.
-			float y = (float)Math.Atan2(-direction.X, direction.Y);
+			float yaw = (float)Math.Atan2(-direction.X, direction.Y);
 			// Requires a normalized direction; Z outside [-1, 1] gives NaN.
-			float p = (float)Math.Asin(direction.Z);
-			return new Euler(y, p, 0);
+			float pitch = (float)Math.Asin(direction.Z);
+			return new Euler(yaw, pitch, 0);
 		}
 
 		/// <summary>

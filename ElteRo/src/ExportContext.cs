@@ -63,10 +63,9 @@ namespace ElteRo
         internal readonly List<JsonMaterial> jsonMaterials;
         internal readonly Dictionary<string, JsonNodeConfig> nodeConfigs;
         /// <summary>
-        /// Keyed by the light's type id despite the field name: one JsonLight per light type, with
-        /// one instance per placed light.
+        /// One JsonLight per light type, with one instance per placed light.
         /// </summary>
-        internal readonly Dictionary<ElementId, Tuple<JsonLight, List<JsonLightInstance>>> lightNameToJson;
+        internal readonly Dictionary<ElementId, Tuple<JsonLight, List<JsonLightInstance>>> lightTypeIdToJson;
         internal readonly JsonLight sunLight;
         private readonly GroupReconstructor groupReconstructor;
 
@@ -125,7 +124,7 @@ namespace ElteRo
             nodeConfigs = new Dictionary<string, JsonNodeConfig>();
             rootJsonNodes = new List<JsonNode>();
             groupReconstructor = new GroupReconstructor();
-            lightNameToJson = new Dictionary<ElementId, Tuple<JsonLight, List<JsonLightInstance>>>();
+            lightTypeIdToJson = new Dictionary<ElementId, Tuple<JsonLight, List<JsonLightInstance>>>();
             if (includeSun) {
                 sunLight = GetJsonSunLight(document, view);
             }
@@ -237,11 +236,11 @@ namespace ElteRo
                     var up = view.UpDirection;
                     var dir = view.ViewDirection;
 
-                    var quatAltitude = Transform.CreateRotation(right, viewAltitude);
-                    var quatAzimuth = Transform.CreateRotation(up, -viewAzimuth);
+                    var altitudeRotation = Transform.CreateRotation(right, viewAltitude);
+                    var azimuthRotation = Transform.CreateRotation(up, -viewAzimuth);
 
-                    var sunDir = quatAltitude.OfVector(dir);
-                    sunDir = quatAzimuth.OfVector(sunDir);
+                    var sunDir = altitudeRotation.OfVector(dir);
+                    sunDir = azimuthRotation.OfVector(sunDir);
 
                     var euler = Euler.FromDirectionVector(sunDir);
                     azimuth = euler.Yaw;
@@ -300,7 +299,7 @@ namespace ElteRo
             var lightName = nodeBuilderStack.Peek().configName;
             var lightTypeId = revitLightInstance.GetTypeId();
             Logger.Debug("# Light " + lightName);
-            if (!lightNameToJson.TryGetValue(lightTypeId, out var pair))
+            if (!lightTypeIdToJson.TryGetValue(lightTypeId, out var pair))
             {
                 // Light type encountered for the first time, initialize JSON for it
                 Asset lightSymbol = node.GetAsset();
@@ -313,8 +312,8 @@ namespace ElteRo
                         new System.Text.UnicodeEncoding().GetBytes(photometricData.Value)
                     );
                     string filePath = ((AssetPropertyString)GetAssetProperty(lightSymbol, "lightProfileFileName")).Value;
-                    var pair1 = Tuple.Create(filePath, content);
-                    if (!photometricFiles.TryGetValue(pair1, out photometricFile))
+                    var profileKey = Tuple.Create(filePath, content);
+                    if (!photometricFiles.TryGetValue(profileKey, out photometricFile))
                     {
                         // Write photometric file
                         Util.SplitFileName(filePath, out string fileBase, out string fileExtension);
@@ -324,7 +323,7 @@ namespace ElteRo
                         string unique = fileNameUniquifier.GetUniqueSaneFileName(Path.Combine(photometricFiles.Count.ToString(), fileBase)) + (fileExtension == ".ies" ? fileExtension : ".ies");
                         photometricFile = storage.GetPath(unique);
                         File.WriteAllText(photometricFile, content);
-                        photometricFiles[pair1] = photometricFile;
+                        photometricFiles[profileKey] = photometricFile;
                     }
                     // The JSON refers to the profile by bare file name, relative to the storage
                     // folder.
@@ -395,7 +394,7 @@ namespace ElteRo
                     lightJson.strength = lightFlux.Value / 1000 * 4;
                 }
                 pair = Tuple.Create(lightJson, new List<JsonLightInstance>());
-                lightNameToJson.Add(lightTypeId, pair);
+                lightTypeIdToJson.Add(lightTypeId, pair);
             }
             // Every light instance has an entry in JSON
             var transform = transformStack.Peek().Multiply(node.GetTransform());
@@ -591,14 +590,14 @@ namespace ElteRo
                 {
                     // Link instance names carry a suffix after ':'. Only the part before the first
                     // colon is used.
-                    int i1 = element.Name.IndexOf(":");
-                    if (i1 == -1)
+                    int colonIndex = element.Name.IndexOf(":");
+                    if (colonIndex == -1)
                     {
                         return element.Name;
                     }
                     else
                     {
-                        return element.Name.Substring(0, i1);
+                        return element.Name.Substring(0, colonIndex);
                     }
                 }
                 else
@@ -753,7 +752,7 @@ namespace ElteRo
             {
                 lights.Add(sunLight);
             }
-            foreach (var pair in lightNameToJson.Values)
+            foreach (var pair in lightTypeIdToJson.Values)
             {
                 var light = pair.Item1;
                 // Instances are attached only at scene build time, so this reflects every light

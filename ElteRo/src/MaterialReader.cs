@@ -1129,7 +1129,7 @@ namespace ElteRo
                 return document.Application.GetAssets(AssetType.Appearance);
             }
 
-            AssetProperty CreateProperty(string name)
+            AssetProperty GetProperty(string name)
             {
                 return GetAssetProperty(renderingAsset, name);
             }
@@ -1138,7 +1138,7 @@ namespace ElteRo
             // building the material fixes the UV placement used for all of its textures.
             IChannel GetChannel(string name)
             {
-                AssetProperty property = CreateProperty(name);
+                AssetProperty property = GetProperty(name);
                 if (property != null)
                 {
                     UvTransformedChannel uvTransformedChannel = GetUvTransformedChannel(property);
@@ -1197,7 +1197,7 @@ namespace ElteRo
             // when the property is missing or of another type.
             float[] GetRgbaPropertySRgb(string name)
             {
-                if (CreateProperty(name) is AssetPropertyDoubleArray4d colorProperty)
+                if (GetProperty(name) is AssetPropertyDoubleArray4d colorProperty)
                 {
                     IList<double> colors = colorProperty.GetValueAsDoubles();
                     return new[] { (float)colors[0], (float)colors[1], (float)colors[2] };
@@ -1210,7 +1210,7 @@ namespace ElteRo
             // type, so absent settings read as false, 0 or 0.0.
             bool GetBoolProperty(string name, bool defaultValue = false)
             {
-                if (!(CreateProperty(name) is AssetPropertyBoolean boolProperty))
+                if (!(GetProperty(name) is AssetPropertyBoolean boolProperty))
                 {
                     return defaultValue;
                 }
@@ -1220,7 +1220,7 @@ namespace ElteRo
 
             float GetFloatProperty(string name, float defaultValue = 0.0f)
             {
-                if (!(CreateProperty(name) is AssetPropertyDouble floatProperty))
+                if (!(GetProperty(name) is AssetPropertyDouble floatProperty))
                 {
                     return defaultValue;
                 }
@@ -1230,7 +1230,7 @@ namespace ElteRo
 
             int GetIntProperty(string name, int defaultValue = 0)
             {
-                if (!(CreateProperty(name) is AssetPropertyInteger intProperty))
+                if (!(GetProperty(name) is AssetPropertyInteger intProperty))
                 {
                     return defaultValue;
                 }
@@ -1240,7 +1240,7 @@ namespace ElteRo
 
             string GetStringPropertyValue(string name)
             {
-                if (!(CreateProperty(name) is AssetPropertyString stringProperty))
+                if (!(GetProperty(name) is AssetPropertyString stringProperty))
                 {
                     return null;
                 }

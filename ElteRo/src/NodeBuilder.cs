@@ -77,17 +77,17 @@ namespace ElteRo
       //
       // if there are multiple, we write the mesh data to separate nodes, and the multiMeshItem nodes reference them
 
-      bool multipleMaterials = materialIdxToMeshBuilder.Count == 1;
+      bool singleMaterial = materialIdxToMeshBuilder.Count == 1;
 
       foreach (var entry in materialIdxToMeshBuilder)
       {
         int materialIdx = entry.Key;
         var meshBuilder = entry.Value;
         // With several materials each gets a fresh id, and the owning node itself holds no mesh.
-        int nodeId = multipleMaterials ? id : context.NextNodeId();
+        int nodeId = singleMaterial ? id : context.NextNodeId();
         meshBuilder.WriteToBuffers(nodeId, materialIdx, context.Buffers);
 
-        if (!multipleMaterials)
+        if (!singleMaterial)
         {
           // create a multiMeshItem that contains the mesh data
           var multiMeshItemConfigName = "{" + context.GetMaterialName(materialIdx) + "}" + configName;
@@ -111,7 +111,7 @@ namespace ElteRo
       {
         id = id,
         config = nodeConfigName,
-        mesh = multipleMaterials
+        mesh = singleMaterial
       };
 
       // Mesh items come first, then explicit children; children is left unset when both are empty.

@@ -112,7 +112,7 @@ namespace ElteRo
         private void FillStatistics(ExportContext context, TreeNodeCollection nodes)
         {
             var materials = context.jsonMaterials;
-            var lights = context.lightNameToJson;
+            var lights = context.lightTypeIdToJson;
             var textures = context.GetTextures();
 
             nodes.Add(String.Format("Triangles ({0})", context.buffers.TriangleCount));
