@@ -165,9 +165,9 @@ namespace ElteRo
 				string localPath = photometricPath;
 				tryAddMapping(cloudPath, localPath);
 			}
-			using (FileStream jsonScenePath = context.storage.CreateFile(jsonFileName))
+			using (FileStream jsonSceneFile = context.storage.CreateFile(jsonFileName))
 			{
-				JsonUtil.JsonToStream(jsonScenePath, jsonScene);
+				JsonUtil.JsonToStream(jsonSceneFile, jsonScene);
 			}
 			// Add throws if "/scene.json" is already mapped, unlike the other assets.
 			assetsMapping.Add("/scene.json", context.storage.GetPath(jsonFileName));

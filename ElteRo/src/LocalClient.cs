@@ -39,12 +39,12 @@ namespace ElteRo {
 			foreach (Texture tex in textures) {
 				RequestFileImport(path + "raw/textures/", tex.Path, tex.RawFileName);
 			}
-			foreach (string path_ in bufferFiles) {
-				RequestFileImport(path + "raw/", path_, Path.GetFileName(path_));
+			foreach (string bufferPath in bufferFiles) {
+				RequestFileImport(path + "raw/", bufferPath, Path.GetFileName(bufferPath));
 			}
-			foreach (var path_ in photometricFiles) {
-				Logger.Debug($"Requesting { path }photometry/ to import file { path_ }");
-				var args = new JsonRequestPathImportArgs { path = path_ };
+			foreach (var photometricPath in photometricFiles) {
+				Logger.Debug($"Requesting { path }photometry/ to import file { photometricPath }");
+				var args = new JsonRequestPathImportArgs { path = photometricPath };
 				using (PostJson(path + "photometry/", args)) { }
 			}
 			// Native import can take long for large models, hence the 1200 second timeout versus
@@ -53,19 +53,19 @@ namespace ElteRo {
 		}
 
 		public void CreateScene(string sceneName) {
-			var req = new JsonCreateSceneArgs {
+			var args = new JsonCreateSceneArgs {
 				name = sceneName
 			};
 
-			using (PostJson("/scenes/", req)) { }
+			using (PostJson("/scenes/", args)) { }
 
 		}
 
 		int GetExpectedExporterVersion() {
-			using (var req = Get("/status")) {
+			using (var response = Get("/status")) {
 				// Blocks on the async read; status is null if the response body is not a status
 				// object.
-				var status = JsonUtil.JsonFromStream<JsonStatusResponse>(req.Content.ReadAsStreamAsync().Result);
+				var status = JsonUtil.JsonFromStream<JsonStatusResponse>(response.Content.ReadAsStreamAsync().Result);
 
 				return status.revitExporterVersion;
 			}
