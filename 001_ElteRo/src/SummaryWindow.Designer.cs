@@ -34,10 +34,10 @@ namespace ElteRo
 			this.progressBar = new System.Windows.Forms.ProgressBar();
 			this.transferLabel = new System.Windows.Forms.Label();
 			this.backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
-			this.bytestoolTip = new System.Windows.Forms.ToolTip(this.components);
-			this.linkLabel1 = new System.Windows.Forms.LinkLabel();
+			this.bytesToolTip = new System.Windows.Forms.ToolTip(this.components);
+			this.sceneLinkLabel = new System.Windows.Forms.LinkLabel();
 			this.treeView = new System.Windows.Forms.TreeView();
-			this.mainlabel = new System.Windows.Forms.Label();
+			this.mainLabel = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
 			// closeButton
@@ -60,7 +60,7 @@ namespace ElteRo
 			this.progressBar.Name = "progressBar";
 			this.progressBar.Size = new System.Drawing.Size(500, 32);
 			this.progressBar.TabIndex = 1;
-			this.bytestoolTip.SetToolTip(this.progressBar, "0/0 KB");
+			this.bytesToolTip.SetToolTip(this.progressBar, "0/0 KB");
 			this.progressBar.Visible = false;
 			// 
 			// transferLabel
@@ -74,18 +74,18 @@ namespace ElteRo
 			this.transferLabel.Text = "Uploading files...";
 			this.transferLabel.Visible = false;
 			// 
-			// linkLabel1
+			// sceneLinkLabel
 			// 
-			this.linkLabel1.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-			this.linkLabel1.AutoSize = true;
-			this.linkLabel1.Location = new System.Drawing.Point(12, 279);
-			this.linkLabel1.Name = "linkLabel1";
-			this.linkLabel1.Size = new System.Drawing.Size(49, 13);
-			this.linkLabel1.TabIndex = 4;
-			this.linkLabel1.TabStop = true;
-			this.linkLabel1.Text = "linkLabel";
-			this.linkLabel1.Visible = false;
-			this.linkLabel1.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.LinkLabel1_LinkClicked);
+			this.sceneLinkLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+			this.sceneLinkLabel.AutoSize = true;
+			this.sceneLinkLabel.Location = new System.Drawing.Point(12, 279);
+			this.sceneLinkLabel.Name = "sceneLinkLabel";
+			this.sceneLinkLabel.Size = new System.Drawing.Size(49, 13);
+			this.sceneLinkLabel.TabIndex = 4;
+			this.sceneLinkLabel.TabStop = true;
+			this.sceneLinkLabel.Text = "linkLabel";
+			this.sceneLinkLabel.Visible = false;
+			this.sceneLinkLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.SceneLinkLabel_LinkClicked);
 			// 
 			// treeView
 			// 
@@ -98,23 +98,23 @@ namespace ElteRo
 			this.treeView.Size = new System.Drawing.Size(500, 172);
 			this.treeView.TabIndex = 0;
 			// 
-			// mainlabel
+			// mainLabel
 			// 
-			this.mainlabel.AutoSize = true;
-			this.mainlabel.Location = new System.Drawing.Point(12, 9);
-			this.mainlabel.Name = "mainlabel";
-			this.mainlabel.Size = new System.Drawing.Size(55, 13);
-			this.mainlabel.TabIndex = 5;
-			this.mainlabel.Text = "mainLabel";
+			this.mainLabel.AutoSize = true;
+			this.mainLabel.Location = new System.Drawing.Point(12, 9);
+			this.mainLabel.Name = "mainLabel";
+			this.mainLabel.Size = new System.Drawing.Size(55, 13);
+			this.mainLabel.TabIndex = 5;
+			this.mainLabel.Text = "mainLabel";
 			// 
 			// SummaryWindow
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(531, 341);
-			this.Controls.Add(this.mainlabel);
+			this.Controls.Add(this.mainLabel);
 			this.Controls.Add(this.treeView);
-			this.Controls.Add(this.linkLabel1);
+			this.Controls.Add(this.sceneLinkLabel);
 			this.Controls.Add(this.transferLabel);
 			this.Controls.Add(this.progressBar);
 			this.Controls.Add(this.closeButton);
@@ -134,9 +134,9 @@ namespace ElteRo
 		private System.Windows.Forms.ProgressBar progressBar;
 		private System.Windows.Forms.Label transferLabel;
 		private System.ComponentModel.BackgroundWorker backgroundWorker1;
-		private System.Windows.Forms.ToolTip bytestoolTip;
-		private System.Windows.Forms.LinkLabel linkLabel1;
+		private System.Windows.Forms.ToolTip bytesToolTip;
+		private System.Windows.Forms.LinkLabel sceneLinkLabel;
 		private System.Windows.Forms.TreeView treeView;
-		private System.Windows.Forms.Label mainlabel;
+		private System.Windows.Forms.Label mainLabel;
 	}
 }

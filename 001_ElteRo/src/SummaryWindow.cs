@@ -56,13 +56,13 @@ namespace ElteRo
 			var warnings = Logger.StopCollectingWarnings();
 			if(warnings != null && warnings.Count > 0)
 			{
-				mainlabel.Text = $"Scene converted with warnings ({warnings.Count})";
+				mainLabel.Text = $"Scene converted with warnings ({warnings.Count})";
 				// Each warning becomes a top-level node above the statistics node.
 				warnings.ForEach(s => nodes.Add(s));
 			}
 			else
 			{
-				mainlabel.Text = "Scene converted without warnings";
+				mainLabel.Text = "Scene converted without warnings";
 			}
 			var statistics = nodes.Add("Statistics");
 			FillStatistics(context, statistics.Nodes);
@@ -109,7 +109,7 @@ namespace ElteRo
 		private void UpdateLabel()
 		{
 			transferLabel.Text = $"Uploading files ({transferred.Files}/{toTransfer.Files} finished)";
-			bytestoolTip.SetToolTip(progressBar, $"{transferred.KBytes} / {toTransfer.KBytes} KB");
+			bytesToolTip.SetToolTip(progressBar, $"{transferred.KBytes} / {toTransfer.KBytes} KB");
 		}
 
 		public void CloudTransferFinish(string sceneLink)
@@ -122,10 +122,10 @@ namespace ElteRo
 			if(!string.IsNullOrEmpty(sceneLink))
 			{
 				this.sceneLink = sceneLink;
-				linkLabel1.Text = "Import job is now running, you can edit and publish the scene at " + sceneLink;
+				sceneLinkLabel.Text = "Import job is now running, you can edit and publish the scene at " + sceneLink;
 				// Only the link text is clickable, located by its index in the full sentence.
-				linkLabel1.LinkArea = new LinkArea(linkLabel1.Text.IndexOf(sceneLink), sceneLink.Length);
-				linkLabel1.Visible = true;
+				sceneLinkLabel.LinkArea = new LinkArea(sceneLinkLabel.Text.IndexOf(sceneLink), sceneLink.Length);
+				sceneLinkLabel.Visible = true;
 			}
 		}
 
@@ -174,7 +174,7 @@ namespace ElteRo
 					e.Cancel = true;
 		}
 
-		private void LinkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+		private void SceneLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
 			// Shell execution opens the link in the default browser.
 			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sceneLink) { UseShellExecute = true });

@@ -2,8 +2,7 @@ using Autodesk.Revit.UI;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using WinFormsProcess = System.Diagnostics.Process;
-using WinFormsProcessStartInfo = System.Diagnostics.ProcessStartInfo;
+using System.Diagnostics;
 
 namespace ElteRo
 {
@@ -37,10 +36,10 @@ namespace ElteRo
         private ProgressBar progressBar;
         private Label transferLabel;
         private System.ComponentModel.BackgroundWorker backgroundWorker1;
-        private ToolTip bytestoolTip;
-        private LinkLabel linkLabel1;
+        private ToolTip bytesToolTip;
+        private LinkLabel sceneLinkLabel;
         private TreeView treeView;
-        private Label mainlabel;
+        private Label mainLabel;
         public Button closeButton;
 
         public SummaryWindow()
@@ -93,7 +92,7 @@ namespace ElteRo
             var warnings = Logger.StopCollectingWarnings();
             if (warnings != null && warnings.Count > 0)
             {
-                mainlabel.Text = String.Format("Scene converted with warnings ({0})", warnings.Count);
+                mainLabel.Text = String.Format("Scene converted with warnings ({0})", warnings.Count);
                 warnings.ForEach((String s) =>
                 {
                     rootNodes.Add(s);
@@ -101,7 +100,7 @@ namespace ElteRo
             }
             else
             {
-                mainlabel.Text = "Scene converted without warnings";
+                mainLabel.Text = "Scene converted without warnings";
             }
 
             var statisticsNode = rootNodes.Add("Statistics");
@@ -154,7 +153,7 @@ namespace ElteRo
             transferLabel.Text = String.Format("Uploading files ({0}/{1} finished)",
                                                transferred.Files,
                                                toTransfer.Files);
-            bytestoolTip.SetToolTip(progressBar,
+            bytesToolTip.SetToolTip(progressBar,
                 String.Format("{0} / {1} KB", transferred.KBytes, toTransfer.KBytes));
         }
 
@@ -168,12 +167,12 @@ namespace ElteRo
             if (!String.IsNullOrEmpty(sceneLink))
             {
                 this.sceneLink = sceneLink;
-                linkLabel1.Text = "Import job is now running, you can edit and publish the scene at "
+                sceneLinkLabel.Text = "Import job is now running, you can edit and publish the scene at "
                                   + sceneLink;
                 // Only the URL part of the text is clickable. Its start is found by searching the
                 // composed text.
-                linkLabel1.LinkArea = new LinkArea(linkLabel1.Text.IndexOf(sceneLink), sceneLink.Length);
-                linkLabel1.Visible = true;
+                sceneLinkLabel.LinkArea = new LinkArea(sceneLinkLabel.Text.IndexOf(sceneLink), sceneLink.Length);
+                sceneLinkLabel.Visible = true;
             }
         }
 
@@ -240,10 +239,10 @@ namespace ElteRo
             }
         }
 
-        private void LinkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void SceneLinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             // The shell opens the link with the default handler for the URL.
-            WinFormsProcess.Start(new WinFormsProcessStartInfo(sceneLink)
+            Process.Start(new ProcessStartInfo(sceneLink)
             {
                 UseShellExecute = true
             });
@@ -266,10 +265,10 @@ namespace ElteRo
             this.progressBar = new ProgressBar();
             this.transferLabel = new Label();
             this.backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
-            this.bytestoolTip = new ToolTip(this.components);
-            this.linkLabel1 = new LinkLabel();
+            this.bytesToolTip = new ToolTip(this.components);
+            this.sceneLinkLabel = new LinkLabel();
             this.treeView = new TreeView();
-            this.mainlabel = new Label();
+            this.mainLabel = new Label();
             this.SuspendLayout();
             //
             // closeButton
@@ -291,7 +290,7 @@ namespace ElteRo
             this.progressBar.Name = "progressBar";
             this.progressBar.Size = new Size(500, 32);
             this.progressBar.TabIndex = 1;
-            this.bytestoolTip.SetToolTip(this.progressBar, "0/0 KB");
+            this.bytesToolTip.SetToolTip(this.progressBar, "0/0 KB");
             this.progressBar.Visible = false;
             //
             // transferLabel
@@ -305,18 +304,18 @@ namespace ElteRo
             this.transferLabel.Text = "Uploading files...";
             this.transferLabel.Visible = false;
             //
-            // linkLabel1
+            // sceneLinkLabel
             //
-            this.linkLabel1.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            this.linkLabel1.AutoSize = true;
-            this.linkLabel1.Location = new Point(12, 279);
-            this.linkLabel1.Name = "linkLabel1";
-            this.linkLabel1.Size = new Size(49, 13);
-            this.linkLabel1.TabIndex = 4;
-            this.linkLabel1.TabStop = true;
-            this.linkLabel1.Text = "linkLabel";
-            this.linkLabel1.Visible = false;
-            this.linkLabel1.LinkClicked += new LinkLabelLinkClickedEventHandler(this.LinkLabel1_LinkClicked);
+            this.sceneLinkLabel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            this.sceneLinkLabel.AutoSize = true;
+            this.sceneLinkLabel.Location = new Point(12, 279);
+            this.sceneLinkLabel.Name = "sceneLinkLabel";
+            this.sceneLinkLabel.Size = new Size(49, 13);
+            this.sceneLinkLabel.TabIndex = 4;
+            this.sceneLinkLabel.TabStop = true;
+            this.sceneLinkLabel.Text = "linkLabel";
+            this.sceneLinkLabel.Visible = false;
+            this.sceneLinkLabel.LinkClicked += new LinkLabelLinkClickedEventHandler(this.SceneLinkLabel_LinkClicked);
             //
             // treeView
             //
@@ -327,23 +326,23 @@ namespace ElteRo
             this.treeView.Size = new Size(500, 172);
             this.treeView.TabIndex = 0;
             //
-            // mainlabel
+            // mainLabel
             //
-            this.mainlabel.AutoSize = true;
-            this.mainlabel.Location = new Point(12, 9);
-            this.mainlabel.Name = "mainlabel";
-            this.mainlabel.Size = new Size(55, 13);
-            this.mainlabel.TabIndex = 5;
-            this.mainlabel.Text = "mainLabel";
+            this.mainLabel.AutoSize = true;
+            this.mainLabel.Location = new Point(12, 9);
+            this.mainLabel.Name = "mainLabel";
+            this.mainLabel.Size = new Size(55, 13);
+            this.mainLabel.TabIndex = 5;
+            this.mainLabel.Text = "mainLabel";
             //
             // SummaryWindow
             //
             this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(531, 341);
-            this.Controls.Add(this.mainlabel);
+            this.Controls.Add(this.mainLabel);
             this.Controls.Add(this.treeView);
-            this.Controls.Add(this.linkLabel1);
+            this.Controls.Add(this.sceneLinkLabel);
             this.Controls.Add(this.transferLabel);
             this.Controls.Add(this.progressBar);
             this.Controls.Add(this.closeButton);

@@ -29,30 +29,30 @@ namespace ElteRo
 		private void InitializeComponent()
 		{
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(WaitForLogin));
-			this.button1 = new System.Windows.Forms.Button();
-			this.label1 = new System.Windows.Forms.Label();
+			this.cancelButton = new System.Windows.Forms.Button();
+			this.messageLabel = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
-			// button1
+			// cancelButton
 			// 
-			this.button1.Location = new System.Drawing.Point(136, 48);
-			this.button1.Margin = new System.Windows.Forms.Padding(2, 2, 2, 2);
-			this.button1.Name = "button1";
-			this.button1.Size = new System.Drawing.Size(124, 52);
-			this.button1.TabIndex = 0;
-			this.button1.Text = "Cancel";
-			this.button1.UseVisualStyleBackColor = true;
-			this.button1.Click += new System.EventHandler(this.Button1_Click);
+			this.cancelButton.Location = new System.Drawing.Point(136, 48);
+			this.cancelButton.Margin = new System.Windows.Forms.Padding(2, 2, 2, 2);
+			this.cancelButton.Name = "cancelButton";
+			this.cancelButton.Size = new System.Drawing.Size(124, 52);
+			this.cancelButton.TabIndex = 0;
+			this.cancelButton.Text = "Cancel";
+			this.cancelButton.UseVisualStyleBackColor = true;
+			this.cancelButton.Click += new System.EventHandler(this.CancelButton_Click);
 			// 
-			// label1
+			// messageLabel
 			// 
-			this.label1.AutoSize = true;
-			this.label1.Location = new System.Drawing.Point(20, 20);
-			this.label1.Margin = new System.Windows.Forms.Padding(2, 0, 2, 0);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(357, 13);
-			this.label1.TabIndex = 1;
-			this.label1.Text = "Please allow access to your Fennorix account in the browser window...";
+			this.messageLabel.AutoSize = true;
+			this.messageLabel.Location = new System.Drawing.Point(20, 20);
+			this.messageLabel.Margin = new System.Windows.Forms.Padding(2, 0, 2, 0);
+			this.messageLabel.Name = "messageLabel";
+			this.messageLabel.Size = new System.Drawing.Size(357, 13);
+			this.messageLabel.TabIndex = 1;
+			this.messageLabel.Text = "Please allow access to your Fennorix account in the browser window...";
 			// 
 			// WaitForLogin
 			// 
@@ -60,8 +60,8 @@ namespace ElteRo
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.AutoSize = true;
 			this.ClientSize = new System.Drawing.Size(400, 117);
-			this.Controls.Add(this.label1);
-			this.Controls.Add(this.button1);
+			this.Controls.Add(this.messageLabel);
+			this.Controls.Add(this.cancelButton);
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.Margin = new System.Windows.Forms.Padding(2, 2, 2, 2);
 			this.MaximizeBox = false;
@@ -75,7 +75,7 @@ namespace ElteRo
 
 		#endregion
 
-		private System.Windows.Forms.Button button1;
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Button cancelButton;
+		private System.Windows.Forms.Label messageLabel;
 	}
 }

@@ -10,7 +10,7 @@ namespace ElteRo
 			InitializeComponent();
 		}
 
-		private void Button1_Click(object sender, EventArgs e)
+		private void CancelButton_Click(object sender, EventArgs e)
 		{
 			// The dialog result tells the caller that waiting for login was cancelled.
 			DialogResult = DialogResult.Cancel;
