@@ -15,10 +15,10 @@ namespace ElteRo
 
 		public Storage()
 		{
-			string systemLimitedPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+			string localAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 		// A random last segment gives each instance its own folder, so two exports never share or
 		// overwrite files.
-		directory = Path.Combine(systemLimitedPath, "Temp", "Fennorix", "revit-exporter", Path.GetRandomFileName());
+		directory = Path.Combine(localAppDataPath, "Temp", "Fennorix", "revit-exporter", Path.GetRandomFileName());
 		Directory.CreateDirectory(directory);
 		}
 

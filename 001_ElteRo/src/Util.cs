@@ -161,10 +161,10 @@ namespace ElteRo
 
 		public static byte[] RandomBytes(int bytes)
 		{
-			using (RandomNumberGenerator Random = RandomNumberGenerator.Create())
+			using (RandomNumberGenerator random = RandomNumberGenerator.Create())
 			{
 				byte[] result = new byte[bytes];
-				Random.GetBytes(result);
+				random.GetBytes(result);
 				return result;
 			}
 		}

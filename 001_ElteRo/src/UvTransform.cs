@@ -40,21 +40,21 @@ namespace ElteRo
 		public UvTransform(double realWorldSizeU, double realWorldSizeV, double realWorldOffsetU, double realWorldOffsetV, double angleW)
 		{
 			// Offsets are negated so a texture offset moves the pattern the other way in UV space.
-			var n = -realWorldOffsetU;
-			var o = -realWorldOffsetV;
-			var r = angleW;
+			var offsetU = -realWorldOffsetU;
+			var offsetV = -realWorldOffsetV;
+			var angle = angleW;
 			// Dividing by size maps real-world length to texture repeats; size 2 with no rotation
 			// maps u = 4 to 2.
-			var u = 1.0 / realWorldSizeU;
-			var v = 1.0 / realWorldSizeV;
-			a1 = u * Math.Cos(r);
-			a2 = -u * Math.Sin(r);
+			var sizeU = 1.0 / realWorldSizeU;
+			var sizeV = 1.0 / realWorldSizeV;
+			a1 = sizeU * Math.Cos(angle);
+			a2 = -sizeU * Math.Sin(angle);
 			// Negated offsets are rotated, then scaled, so translation happens before rotation and
 			// scaling.
-			a3 = u * (n * Math.Cos(r) - o * Math.Sin(r));
-			b1 = v * Math.Sin(r);
-			b2 = v * Math.Cos(r);
-			b3 = v * (n * Math.Sin(r) + o * Math.Cos(r));
+			a3 = sizeU * (offsetU * Math.Cos(angle) - offsetV * Math.Sin(angle));
+			b1 = sizeV * Math.Sin(angle);
+			b2 = sizeV * Math.Cos(angle);
+			b3 = sizeV * (offsetU * Math.Sin(angle) + offsetV * Math.Cos(angle));
 		}
 
 		/// <summary>
