@@ -70,7 +70,7 @@ namespace ElteRo
 					// A new scene is named after the sanitized file name of the document, with
 					// detail level 8 and sun on as defaults.
 					sceneName = Sanitize.SaneSceneName(Path.GetFileNameWithoutExtension(document.PathName));
-					lod = 8;
+					lod = DefaultLevelOfDetail;
 					includeSun = true;
 				}
 				if (!ExportToAppDialog.Execute(ref existentScene, ref sceneName, ref lod, ref includeSun))

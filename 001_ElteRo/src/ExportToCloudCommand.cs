@@ -68,7 +68,7 @@ namespace ElteRo
 				{
 					existentScene = false;
 					sceneName = Sanitize.SaneSceneName(System.IO.Path.GetFileNameWithoutExtension(document.PathName));
-					lod = 8;
+					lod = DefaultLevelOfDetail;
 					includeSun = true;
 				}
 				if (!ExportToAppDialog.Execute(ref existentScene, ref sceneName, ref lod, ref includeSun))

@@ -39,7 +39,7 @@ namespace ElteRo
 
 			int lod;
 			// The value entered is passed on without checking that it is in the range 0 to 15.
-			if (!ExportToZipDialogs.ShowIntInputBox("Level of detail (0-15)", 8, out lod))
+			if (!ExportToZipDialogs.ShowIntInputBox("Level of detail (0-15)", DefaultLevelOfDetail, out lod))
 			{
 				return Result.Cancelled;
 			}

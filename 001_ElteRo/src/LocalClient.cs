@@ -8,7 +8,7 @@ namespace ElteRo {
         public LocalClient(string serverUrl) : base(serverUrl) { }
 
         // POST /scenes/<scene name>/<requestPath>, make sure file is imported otherwise throw exception
-        protected void RequestFileImport(string requestPath, string srcFilePath, string dstFileName, int timeoutSecs = 60) {
+        protected void RequestFileImport(string requestPath, string srcFilePath, string dstFileName, int timeoutSecs = DefaultTimeoutSecs) {
             Logger.Debug($"Requesting {requestPath} to import file {srcFilePath} as {dstFileName}");
             var args = new JsonRequestFileImportArgs {
                 srcPath = srcFilePath,
@@ -22,7 +22,7 @@ namespace ElteRo {
 
         public void DeleteScene(string sceneName) {
             Logger.Debug($"Deleting scene: {sceneName}");
-            using (var response = Delete($"/scenes/{sceneName}/", timeoutSecs: 60)) {
+            using (var response = Delete($"/scenes/{sceneName}/", timeoutSecs: DefaultTimeoutSecs)) {
             }
         }
 
@@ -53,7 +53,7 @@ namespace ElteRo {
                 var args = new JsonRequestPathImportArgs {
                     path = filePath
                 };
-                using (var response = PostJson(requestPath, args, timeoutSecs: 60)) {
+                using (var response = PostJson(requestPath, args, timeoutSecs: DefaultTimeoutSecs)) {
                 }
             }
 
@@ -67,12 +67,12 @@ namespace ElteRo {
 
         public void CreateScene(string sceneName) {
             var args = new JsonCreateSceneArgs { name = sceneName };
-            using (var response = PostJson($"/scenes/", args, timeoutSecs: 60)) {
+            using (var response = PostJson($"/scenes/", args, timeoutSecs: DefaultTimeoutSecs)) {
             }
         }
 
         private int GetExpectedExporterVersion() {
-            using (var response = Get($"/status", timeoutSecs: 60)) {
+            using (var response = Get($"/status", timeoutSecs: DefaultTimeoutSecs)) {
                 // Blocks on .Result; the status body must deserialize to JsonStatusResponse or
                 // resp will be null.
                 var resp = JsonUtil.JsonFromStream<JsonStatusResponse>(response.Content.ReadAsStreamAsync().Result);

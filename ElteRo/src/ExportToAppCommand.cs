@@ -100,7 +100,7 @@ namespace ElteRo
                     // will then block OK.
                     sceneName = Sanitize.SaneSceneName(System.IO.Path.GetFileNameWithoutExtension(document.PathName));
                     // Defaults sit in the middle of the dialog's 0 to 15 range.
-                    levelOfDetail = 8;
+                    levelOfDetail = DefaultLevelOfDetail;
                     includeSun = true;
                 }
 

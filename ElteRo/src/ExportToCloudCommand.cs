@@ -78,7 +78,7 @@ namespace ElteRo
                     // Scene attributes don't exist, this is the first export
                     updateScene = false;
                     sceneName = Sanitize.SaneSceneName(System.IO.Path.GetFileNameWithoutExtension(document.PathName));
-                    levelOfDetail = 8;
+                    levelOfDetail = DefaultLevelOfDetail;
                     includeSun = true;
                 }
 

@@ -47,7 +47,7 @@ namespace ElteRo
             int levelOfDetail;
             // The input is not checked against the stated 0 to 15 range; any integer that parses
             // is passed on.
-            if (!ExportToZipDialogs.ShowIntInputBox("Level of detail (0-15)", 8, out levelOfDetail))
+            if (!ExportToZipDialogs.ShowIntInputBox("Level of detail (0-15)", DefaultLevelOfDetail, out levelOfDetail))
             {
                 return Result.Cancelled;
             }

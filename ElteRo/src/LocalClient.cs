@@ -11,7 +11,7 @@ namespace ElteRo {
 		/// Asks the application to copy a file from a local path itself; only the path travels over
 		/// HTTP, not the file bytes.
 		/// </summary>
-		protected void RequestFileImport(string requestPath, string srcFilePath, string dstFileName, int timeoutSecs = 60) {
+		protected void RequestFileImport(string requestPath, string srcFilePath, string dstFileName, int timeoutSecs = DefaultTimeoutSecs) {
 			Logger.Debug($"Requesting { requestPath } to import file { srcFilePath } as { dstFileName }");
 			var args = new JsonRequestFileImportArgs { srcPath = srcFilePath, dstFileName = dstFileName };
 			// The response is disposed at once; PostJson is relied on to surface failures, since
