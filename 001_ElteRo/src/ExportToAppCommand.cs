@@ -4,7 +4,6 @@ using Autodesk.Revit.UI;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace ElteRo
 {

@@ -1,5 +1,4 @@
 using System.IO;
-using Autodesk.Revit.DB;
 
 namespace ElteRo
 {

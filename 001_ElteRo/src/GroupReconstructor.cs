@@ -49,8 +49,7 @@ namespace ElteRo
 			// A group with no parent becomes a root in CreateRootGroupNodes.
 			if (parentGroupId != ElementId.InvalidElementId)
 			{
-				ElementId parentGroupIdStorage = parentGroupId;
-				GroupInfo parentGroupInfo = GetOrCreateGroupInfo(parentGroupIdStorage);
+				GroupInfo parentGroupInfo = GetOrCreateGroupInfo(parentGroupId);
 				parentGroupInfo.childGroups.Add(groupInfo);
 			}
 		}

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Http;
-using System.IO.Compression;
 
 namespace ElteRo {
     class LocalClient : BaseClient {

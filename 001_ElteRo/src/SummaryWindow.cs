@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 namespace ElteRo

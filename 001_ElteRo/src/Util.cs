@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
-using Autodesk.Revit.UI;
-using Autodesk.Revit.DB;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace ElteRo
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.Serialization;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace ElteRo
@@ -182,7 +181,7 @@ namespace ElteRo
 			Logger.Debug("Sending scene start upload request");
 			using (HttpResponseMessage res = PostJson(scenePath, new SceneUploadRequest
 			{
-				assets = assetRequests.ToArray()
+				assets = assetRequests
 			}))
 			{
 				// The server returns an upload URL for each requested path; those paths are used

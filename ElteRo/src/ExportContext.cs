@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
-using DB = Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 
 namespace ElteRo
@@ -158,9 +157,9 @@ namespace ElteRo
                         (float) position.Z
                     },
                     rotation = new[] {
-                        Util.RadToDeg((float) rotation.Yaw),
-                        Util.RadToDeg((float) rotation.Pitch),
-                        Util.RadToDeg((float) rotation.Roll)
+                        Util.RadToDeg(rotation.Yaw),
+                        Util.RadToDeg(rotation.Pitch),
+                        Util.RadToDeg(rotation.Roll)
                     }
                 };
             }
@@ -406,7 +405,7 @@ namespace ElteRo
             pair.Item2.Add(new JsonLightInstance
             {
                 position = new[] { (float)position.X, (float)position.Y, (float)position.Z },
-                rotation = new[] { Util.RadToDeg((float)rotation.Yaw), Util.RadToDeg((float)rotation.Pitch), Util.RadToDeg((float)rotation.Roll) }
+                rotation = new[] { Util.RadToDeg(rotation.Yaw), Util.RadToDeg(rotation.Pitch), Util.RadToDeg(rotation.Roll) }
             });
         }
 

@@ -1,13 +1,9 @@
 using System;
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.Threading.Tasks;
-using System.Windows.Interop;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace ElteRo
 {

@@ -4,7 +4,6 @@ using Form = System.Windows.Forms.Form;
 using TextBox = System.Windows.Forms.TextBox;
 using Point = System.Drawing.Point;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using DialogResult = System.Windows.Forms.DialogResult;
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Http;
 
 namespace ElteRo {
 	class LocalClient : BaseClient {

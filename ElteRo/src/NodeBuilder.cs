@@ -106,11 +106,10 @@ namespace ElteRo
         }
       }
 
-      var nodeConfigName = configName;
       var jsonNode = new JsonNode
       {
         id = id,
-        config = nodeConfigName,
+        config = configName,
         mesh = singleMaterial
       };
 

@@ -1,6 +1,3 @@
-using Autodesk.Revit.DB;
-using System.Collections.Concurrent;
-
 namespace ElteRo
 {
     internal class Texture

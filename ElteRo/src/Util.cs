@@ -1,4 +1,3 @@
-using Autodesk.Revit.DB;
 using System;
 using System.Linq;
 using System.Security.Cryptography;

@@ -1,6 +1,4 @@
 using Autodesk.Revit.DB;
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
 
 namespace ElteRo
 {

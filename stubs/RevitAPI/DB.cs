@@ -294,10 +294,7 @@ namespace Autodesk.Revit.DB
 
         internal string Path { get; }
     }
-}
 
-namespace Autodesk.Revit.DB.Architecture
-{
     public static class ModelPathUtils
     {
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path.Path;
